@@ -73,7 +73,15 @@ namespace VelnoRa.Tests
 
         public string RunEntry
         {
-            get { return Read(Path.Combine(Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml")); }
+            get { return Read(RunEntryFile(Home)); }
+        }
+
+        /// <summary>
+        /// Where Mono keeps the current user's Run key.
+        /// </summary>
+        public static string RunEntryFile(string home)
+        {
+            return Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
         }
 
         public void Send(string json)
