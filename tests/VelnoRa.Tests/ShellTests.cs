@@ -60,9 +60,8 @@ namespace VelnoRa.Tests
             {
                 // 900×580 of client centred on the 1280×1024 screen, the 8 px side frame of the
                 // user32 stand-in hanging outside.
+                Assert.True(Shell.WaitFor(() => Regex.IsMatch(shell.Err, "SetWindowPos hwnd=.* flags=0x37")));
                 WaitForWindow(LoginWindow, r => r.Location == new Point(182, 222));
-                Assert.Contains("SetWindowPos hwnd=", shell.Err);
-                Assert.Contains("flags=0x37", shell.Err);
                 shell.Send("{\"type\":\"window\",\"action\":\"minimize\"}");
                 Assert.True(Shell.WaitFor(() => shell.Err.Contains("WM_SYSCOMMAND SC_MINIMIZE")));
             }
