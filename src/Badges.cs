@@ -64,21 +64,21 @@ namespace VelnoRa
         }
 
         // A red disc carrying the count in the bottom-right corner, over the plain icon when one
-        // is given.
+        // is given. Above 9 it reads "9+", as no more fits in a small icon.
         static Icon Draw(Icon under, int count)
         {
             Size size = SystemInformation.SmallIconSize;
             using (Bitmap bmp = new Bitmap(size.Width, size.Height))
             using (Graphics g = Graphics.FromImage(bmp))
             using (Font font = new Font("Arial", size.Height * 0.45f, FontStyle.Bold, GraphicsUnit.Pixel))
+            using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             {
                 if (under != null) g.DrawIcon(under, new Rectangle(Point.Empty, size));
                 int d = under != null ? size.Height * 3 / 4 : size.Height;
                 Rectangle disc = new Rectangle(size.Width - d, size.Height - d, d, d);
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 g.FillEllipse(Brushes.Red, disc);
-                StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(count > 99 ? "99+" : count.ToString(), font, Brushes.White, disc, center);
+                g.DrawString(count > 9 ? "9+" : count.ToString(), font, Brushes.White, disc, center);
                 return Icon.FromHandle(bmp.GetHicon());
             }
         }

@@ -140,6 +140,8 @@ namespace VelnoRa.Tests
                 shell.Next("\"state\"");
                 shell.Send("{\"type\":\"notify\",\"title\":\"\",\"body\":\"" + new string('长', 250) + "\"}");
                 WaitForWindow(new string('长', 199) + "…", r => true);
+                // No window manager activates the window here, so it counts as inactive and flashes.
+                Assert.True(Shell.WaitFor(() => shell.Err.Contains("FlashWindowEx")));
                 shell.Send("{\"type\":\"notify\",\"title\":\"新订单\",\"body\":\"订单 1 已支付\",\"route\":\"/orders/1\"}");
                 Click(WaitForWindow("订单 1 已支付", r => true));
                 Assert.Equal("{\"type\":\"navigate\",\"route\":\"/orders/1\"}", shell.Next("navigate"));
