@@ -19,12 +19,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
+        // The stand-in has no browser process to pass the arguments to.
         public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null)
         {
-            AdditionalBrowserArguments = additionalBrowserArguments;
         }
-
-        public string AdditionalBrowserArguments { get; set; }
     }
 
     public class CoreWebView2Settings

@@ -160,6 +160,22 @@ namespace VelnoRa.Tests
                 Assert.Equal(false, shell.Settings["closeToTray"]);
                 shell.Send("{\"type\":\"settings\",\"autoStart\":\"no\",\"closeToTray\":1}");
                 Assert.Contains("\"autoStart\":true,\"closeToTray\":false", shell.Next("\"state\""));
+                shell.Send("{\"type\":\"settings\",\"autoStart\":false}");
+                Assert.Contains("\"autoStart\":false,\"closeToTray\":false", shell.Next("\"state\""));
+                Assert.DoesNotContain("VelnoRa", shell.RunEntry);
+            }
+        }
+
+        [Fact]
+        public void Settings_ADamagedFileStartsFromTheDefaultsInLogin()
+        {
+            string home = Shell.NewHome();
+            File.WriteAllText(Path.Combine(home, ".local", "share", "VelnoRa", "settings.json"), "{\"lastMode\":\"main\",");
+            using (Site site = new Site())
+            using (Shell shell = new Shell(site.Url, "", home))
+            {
+                WaitForWindow(LoginWindow, r => r.Location == new Point(182, 222));
+                Assert.Contains("settings load failed", shell.Log);
             }
         }
 
@@ -258,6 +274,8 @@ namespace VelnoRa.Tests
             using (Site site = new Site())
             using (Shell shell = new Shell(site.Url))
             {
+                // An older release is not offered: versions are compared as versions.
+                site.Manifest("0.9.9", 99, false);
                 shell.Send("{\"type\":\"checkUpdate\"}");
                 Assert.Equal("{\"type\":\"update\",\"status\":\"latest\",\"version\":\"\"}", shell.Next("\"type\":\"update\""));
                 site.Serve("/pc/update.json", 500, "");
