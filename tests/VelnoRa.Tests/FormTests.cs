@@ -70,7 +70,14 @@ namespace VelnoRa.Tests
         static void Exit(MainForm form)
         {
             Call(form, "ExitApp");
-            Pump(() => form.IsDisposed);
+            Gone("星云竞技");
+        }
+
+        // Pumped until the X windows are really gone, so later tests that look for windows of this
+        // name find only their own.
+        static void Gone(string name)
+        {
+            Pump(() => Shell.Windows(name).Length == 0);
         }
 
         static bool Balloon(string text)
@@ -191,7 +198,7 @@ namespace VelnoRa.Tests
                 menu.Items[5].PerformClick();
                 Pump(() => Balloon("检查更新失败，请检查网络后重试。"));
                 menu.Items[6].PerformClick();
-                Pump(() => form.IsDisposed);
+                Gone("星云竞技");
             }
         }
 
@@ -219,6 +226,7 @@ namespace VelnoRa.Tests
                     later.Shown += delegate { later.Close(); };
                     Assert.Equal(DialogResult.Cancel, later.ShowDialog());
                 }
+                Gone("星云竞技更新");
             }
         }
     }

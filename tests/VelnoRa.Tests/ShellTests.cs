@@ -170,11 +170,12 @@ namespace VelnoRa.Tests
         public void Settings_ADamagedFileStartsFromTheDefaultsInLogin()
         {
             string home = Shell.NewHome();
-            File.WriteAllText(Path.Combine(home, ".local", "share", "VelnoRa", "settings.json"), "{\"lastMode\":\"main\",");
+            string file = Path.Combine(home, ".local", "share", "VelnoRa", "settings.json");
+            File.WriteAllText(file, "{\"lastMode\":\"main\",");
             using (Site site = new Site())
             using (Shell shell = new Shell(site.Url, "", home))
             {
-                WaitForWindow(LoginWindow, r => r.Location == new Point(182, 222));
+                Assert.True(Shell.WaitFor(() => File.ReadAllText(file).Contains("\"lastMode\":\"login\"")));
                 Assert.Contains("settings load failed", shell.Log);
             }
         }
