@@ -36,7 +36,7 @@ namespace VelnoRa.Tests
 
         static MainForm Start(Site site, params string[] args)
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Shell.NewHome(), ".local", "share"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Shell.DataHome(Shell.NewHome()));
             MainForm form = new MainForm(new ShellOptions(args.Concat(new[] { "--url=" + site.Url }).ToArray()));
             form.Show();
             Pump(() => Web(form).CoreWebView2 != null && Web(form).CoreWebView2.Source == site.Url);
@@ -207,7 +207,7 @@ namespace VelnoRa.Tests
         {
             using (Site site = new Site())
             {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Shell.NewHome(), ".local", "share"));
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Shell.DataHome(Shell.NewHome()));
                 UpdateInfo forced = new UpdateInfo { VersionName = "2.0.0", VersionCode = 200, Force = true, Installer = new Uri(site.Url + "pc/gone.exe") };
                 UpdateForm form = new UpdateForm(forced, SystemIcons.Application);
                 form.Show();

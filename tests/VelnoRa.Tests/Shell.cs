@@ -36,7 +36,7 @@ namespace VelnoRa.Tests
                 RedirectStandardError = true,
             };
             info.EnvironmentVariables["HOME"] = Home;
-            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
+            info.EnvironmentVariables["XDG_DATA_HOME"] = DataHome(Home);
             process = Process.Start(info);
             process.OutputDataReceived += delegate (object s, DataReceivedEventArgs e) { if (e.Data != null) lines.Add(e.Data); };
             process.ErrorDataReceived += delegate (object s, DataReceivedEventArgs e) { lock (err) err.AppendLine(e.Data); };
@@ -47,13 +47,29 @@ namespace VelnoRa.Tests
         public static string NewHome()
         {
             string home = Path.Combine(Path.GetTempPath(), "velnora-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(home, ".local", "share", "VelnoRa"));
+            Directory.CreateDirectory(DataDir(home));
             return home;
+        }
+
+        /// <summary>
+        /// The XDG_DATA_HOME of this home, which Mono takes as LocalApplicationData.
+        /// </summary>
+        public static string DataHome(string home)
+        {
+            return Path.Combine(home, ".local", "share");
+        }
+
+        /// <summary>
+        /// Where the shell keeps its log, settings and installers under this home.
+        /// </summary>
+        public static string DataDir(string home)
+        {
+            return Path.Combine(DataHome(home), "VelnoRa");
         }
 
         public string Dir
         {
-            get { return Path.Combine(Home, ".local", "share", "VelnoRa"); }
+            get { return DataDir(Home); }
         }
 
         public string Err

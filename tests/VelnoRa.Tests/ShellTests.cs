@@ -100,7 +100,7 @@ namespace VelnoRa.Tests
                     shell.Send(Login);
                     WaitForWindow("登录已失效，点这里重新登录。", r => true);
                 }
-                File.WriteAllText(Path.Combine(home, ".local", "share", "VelnoRa", "settings.json"), SettingsJson("main", "[100,50,1200,800]", "\"1.0.0\""));
+                File.WriteAllText(Path.Combine(Shell.DataDir(home), "settings.json"), SettingsJson("main", "[100,50,1200,800]", "\"1.0.0\""));
                 using (new Shell(site.Url, "", home))
                 {
                     WaitForWindow(LoginWindow, r => r.Location == new Point(100, 50));
@@ -170,7 +170,7 @@ namespace VelnoRa.Tests
         public void Settings_ADamagedFileStartsFromTheDefaultsInLogin()
         {
             string home = Shell.NewHome();
-            string file = Path.Combine(home, ".local", "share", "VelnoRa", "settings.json");
+            string file = Path.Combine(Shell.DataDir(home), "settings.json");
             File.WriteAllText(file, "{\"lastMode\":\"main\",");
             using (Site site = new Site())
             using (Shell shell = new Shell(site.Url, "", home))
@@ -253,7 +253,7 @@ namespace VelnoRa.Tests
         public void VersionAnnounce_ShowsOnceAfterAnUpdateAndNotOnAFirstInstall()
         {
             string home = Shell.NewHome();
-            File.WriteAllText(Path.Combine(home, ".local", "share", "VelnoRa", "settings.json"), SettingsJson("login", "null", "\"0.9.0\""));
+            File.WriteAllText(Path.Combine(Shell.DataDir(home), "settings.json"), SettingsJson("login", "null", "\"0.9.0\""));
             using (Site site = new Site())
             {
                 using (Shell shell = new Shell(site.Url, "", home))
@@ -293,7 +293,7 @@ namespace VelnoRa.Tests
         public void Update_OfferedInTheTrayAutomaticallyAndInstalledFromTheDialog()
         {
             string home = Shell.NewHome();
-            string old = Path.Combine(home, ".local", "share", "VelnoRa", "update", "setup-0.9.0.exe");
+            string old = Path.Combine(Shell.DataDir(home), "update", "setup-0.9.0.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(old));
             File.WriteAllText(old, "old installer");
             using (Site site = new Site())
